@@ -364,6 +364,17 @@ namespace _3uWebServices
             {
                 XmlHelper.getXml(ip2);
             }
+            if (XmlHelper.Read(ip2, "/Root/Config", "") == "")
+            {
+                XmlHelper.Insert(ip2, "/Root", "Config", "", "");
+            }
+            var names = new[] { "ip", "user", "password", "dbname" };
+            var values = new[] { ip, user, password, dbname };
+            for (var k = 0; k < names.Length; k++)
+            {
+                XmlHelper.Delete(ip2, "/Root/Config/" + names[k], "");
+                XmlHelper.Insert(ip2, "/Root/Config", names[k], "", values[k]);
+            }
             return "";
         }
         

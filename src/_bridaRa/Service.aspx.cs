@@ -18,6 +18,7 @@ using ICSharpCode.SharpZipLib.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
+using _3uWebServices;
 
 namespace _bridaRa
 {

@@ -1,0 +1,42 @@
+using System.Data;
+using System.Data.SqlClient;
+
+namespace _3uWebServices
+{
+    /// <summary>
+    /// 数据库访问，连接参数读自 AppConfig.xml
+    /// </summary>
+    public class SQLHelper
+    {
+        public static string xml;
+        public static string serviceProject;
+
+        private static string ConnectionString()
+        {
+            return string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3}",
+                XmlHelper.Readelement(xml, "/Root/Config", "ip"), XmlHelper.Readelement(xml, "/Root/Config", "dbname"),
+                XmlHelper.Readelement(xml, "/Root/Config", "user"), XmlHelper.Readelement(xml, "/Root/Config", "password"));
+        }
+
+        public static DataSet GetDataSet(string sql)
+        {
+            var ds = new DataSet();
+            GetDataTable(sql).Fill(ds);
+            return ds;
+        }
+
+        public static SqlDataAdapter GetDataTable(string sql)
+        {
+            return new SqlDataAdapter(sql, ConnectionString());
+        }
+
+        public static int RunSQL(string sql)
+        {
+            using (var conn = new SqlConnection(ConnectionString()))
+            {
+                conn.Open();
+                return new SqlCommand(sql, conn).ExecuteNonQuery();
+            }
+        }
+    }
+}

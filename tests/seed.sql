@@ -1,0 +1,22 @@
+-- 测试数据
+insert into s_shopid (n_id, shopid, shopname, c_hez, c_shangc) select 1, 'S00', 'Head Shop', '', ''
+insert into s_shopid (n_id, shopid, shopname, c_hez, c_shangc) select 2, 'S01', 'East Shop', '', 'S00'
+insert into s_shopid (n_id, shopid, shopname, c_hez, c_shangc) select 3, 'S02', 'West Shop', 'S01', 'S00'
+insert into s_shopid (n_id, shopid, shopname, c_hez, c_shangc) select 4, 'S03', 'North Shop', 'S09', 'S00'
+insert into s_user_pos (shopid, usercode, username, password) select 'S01', 'pos1', 'Bob', 'pw1'
+insert into s_user (usercode, username, password, shopid, c_ip1, n_ShowMoney, n_jiny) select 'alice', 'Alice', 'pw2', 'S01', '10.0.0.5', 1, 0
+insert into s_user (usercode, username, password, shopid, c_ip1, n_ShowMoney, n_jiny) select 'carol', 'Carol', 'pw3', 'S02', null, null, 1
+insert into s_user (usercode, username, password, shopid, n_jiny, Tokenid) select 'dave', 'Dave', 'pw4', 'S03', null, 'x'
+insert into g_spdm (code, codename, groupno, sale, price, setdate, colorid, colorname, d_shangsdate, n_status, d_upid, jm) select 'C100', 'Coat', 'G1', 299.5, 150, '2026-01-02 08:00:00', '01', 'Black', '2026-03-01 00:00:00', 1, '2026-05-01 10:00:00', 'ct'
+insert into g_spdm (code, codename, groupno, sale, price, setdate, colorid, colorname, n_status, d_upid) select 'C100', 'Coat', 'G1', 299.5, 150, '2026-01-02 08:00:00', '02', 'Red', 1, '2026-06-01 10:00:00'
+insert into g_spdm (code, codename, groupno, sale, price, setdate, colorid, colorname, n_status, d_upid) select 'T200', 'Shirt', 'G2', 99, 40, '2026-01-03 08:00:00', '01', 'Black', 1, '2026-04-01 10:00:00'
+insert into g_spdm_img (code, colorid, c_url) select 'C100', '01', 'img/C100-01.jpg'
+insert into g_billm_Assembling (scripno, iodate, n_id, d_id, c_mingc, c_miaos, pic_path) select 'P1', '2026-02-01 00:00:00', 1, '2026-02-01 09:30:00', 'Winter', 'coat and shirt', 'p1.jpg'
+insert into g_billm_Assembling (scripno, iodate, n_id, d_id, c_mingc) select 'P2', '2026-02-05 00:00:00', 2, '2026-07-01 09:30:00', 'Summer'
+insert into g_billd_Assembling (serino, scripno, [type], code, colorid, flag, n_id, d_id) select 1, 'P1', 'A', 'C100', '01', 1, 1, '2026-02-01 09:30:00'
+insert into g_billd_Assembling (serino, scripno, [type], code, colorid, flag, n_id, d_id) select 2, 'P1', 'A', 'T200', '01', 0, 2, '2026-02-01 09:30:00'
+insert into r_size (groupno, xsize, sizename, d_id) select 'G1', 'M', 'Medium', '2026-01-01 00:00:00'
+insert into r_size (groupno, xsize, sizename, d_id) select 'G1', 'L', 'Large', '2026-08-01 00:00:00'
+insert into ReferencePara (paraname, paravalue) select 'discount', '0.9'
+insert into g_meeting (scripno, shopid, code, colorid, xsize, amount, price, rebate, sale, orgprice, usercode, n_sample, d_upid) select 'O1', 'S01', 'T200', '01', 'M', 3, 99, 1, 297, 99, 'alice', 0, '2026-05-01 12:00:00'
+insert into g_meeting (scripno, shopid, code, colorid, xsize, amount, price, rebate, sale, orgprice, usercode, n_sample, d_upid) select 'O2', 'S01', 'C100', '02', 'L', 1, 299.5, 1, 299.5, 299.5, 'alice', 0, '2026-06-01 12:00:00'

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # 构建并启动：SQL Server 替身 127.0.0.1:1433，Service1.asmx 127.0.0.1:8081，Service.aspx 127.0.0.1:8082
-#   ./run.sh        启动，Ctrl-C 停止
+#   ./run.sh [数据.sql ...]   启动（新数据库执行 schema 和给出的 .sql），Ctrl-C 停止
 #   ./run.sh test   在新数据库(schema + 测试数据)上启动，运行 tests/，然后全部停止
 set -eu
 cd "$(dirname "$0")"
@@ -16,7 +16,7 @@ dotnet build stubs/SqlServer/SqlServer.csproj -o "$run/sqlserver"
 gcc -shared -fPIC -O2 -o src/_3uWebServices/bin/libZipDLL.so stubs/ZipDLL/ZipDLL.c -lz
 
 sql=(src/schema.sql)
-[ "${1:-}" = test ] && sql+=(tests/seed.sql)
+if [ "${1:-}" = test ]; then sql+=(tests/seed.sql); else sql+=("$@"); fi
 dotnet "$run/sqlserver/SqlServer.dll" 1433 "$run/meeting.db" "${sql[@]}" & pids+=($!)
 
 # fastcgi-mono-server4 会影子复制程序集，libZipDLL.so 由 LD_LIBRARY_PATH 找到

@@ -36,6 +36,9 @@ public class Service1Tests
             File.Delete(file);
             SoapText("DbConfig", "ip", "127.0.0.1", "user", "sa", "password", "sa", "dbname", "meeting");
             Assert.Equal("127.0.0.1", XElement.Load(file).Element("Config").Element("ip").Value);
+
+            File.WriteAllText(file, "<Settings/>");
+            Assert.Equal("false", SoapText("DbConfig", "ip", "127.0.0.1", "user", "sa", "password", "sa", "dbname", "meeting"));
         }
         finally
         {
@@ -48,6 +51,7 @@ public class Service1Tests
     {
         Assert.Equal("0", SoapText("Login", "shopid", "S01", "usercode", "pos1", "password", "bad", "tokenid", "t-bad"));
         Assert.Equal("", SoapText("QueryData", "sql", "select 1 as n", "Tokenid", "t-bad"));
+        Assert.Equal("", SoapText("QueryData", "sql", "select 1 as n", "Tokenid", "YOUR_MASTER_TOKEN"));
         var token = Guid.NewGuid().ToString();
         var row = Rows(SoapText("Login", "shopid", "S01", "usercode", "pos1", "password", "pw1", "tokenid", token)).Single();
         Assert.Equal("Bob", row.Attribute("username").Value);
@@ -69,6 +73,7 @@ public class Service1Tests
             var row = Rows(SoapText("Login", "shopid", "", "usercode", "alice", "password", "pw2", "tokenid", token)).Single();
             Assert.Equal("10.0.0.5", row.Attribute("c_ip1").Value);
             Assert.Equal("1", SoapText("RunSQL", "sql", "update s_user set c_ip1='10.0.0.5' where usercode='alice'", "Tokenid", token));
+            Assert.Equal("true", SoapText("Heartbeat", "newtokenid", token + "-2", "oldtokenid", token));
             Assert.Equal("0", SoapText("Login", "shopid", "", "usercode", "pos1", "password", "pw1", "tokenid", token));
         }
         finally
@@ -149,6 +154,7 @@ public class Service1Tests
         Assert.Equal(1, second["Table"][0]["Recount"].GetValue<int>());
         var row = Rows(SoapText("QueryData", "sql", "select xsize, rebate from g_meeting where usercode='sub1'", "Tokenid", token)).Single();
         Assert.Equal(new[] { "S", "0.9" }, row.Attributes().Select(a => a.Value));
+        Assert.Equal("false", SoapText("SubmitOrder", "JsonProduct", "[]", "Tokenid", token));
     }
 
     [Fact]
@@ -159,9 +165,18 @@ public class Service1Tests
         File.WriteAllText(Path.Combine(dir, "old.xml"), "<a/>");
         Assert.Equal("false", SoapText("DeleteFile", "ptrsFile", "old.xml", "Tokenid", "unknown"));
         Assert.True(File.Exists(Path.Combine(dir, "old.xml")));
-        Assert.Equal("true", SoapText("DeleteFile", "ptrsFile", "old.xml", "Tokenid", Login()));
+        var token = Login();
+        Assert.Equal("true", SoapText("DeleteFile", "ptrsFile", "old.xml", "Tokenid", token));
         Assert.False(File.Exists(Path.Combine(dir, "old.xml")));
-        Directory.Delete(dir);
+
+        var outside = AppFile("_3uWebServices", "outside.txt");
+        File.WriteAllText(outside, "x");
+        Assert.Equal("false", SoapText("DeleteFile", "ptrsFile", "..\\outside.txt", "Tokenid", token));
+        Assert.True(File.Exists(outside));
+        File.Delete(outside);
+        Directory.CreateDirectory(Path.Combine(dir, "sub"));
+        Assert.Equal("false", SoapText("DeleteFile", "ptrsFile", "sub", "Tokenid", token));
+        Directory.Delete(dir, true);
     }
 
     [Fact]

@@ -13,6 +13,13 @@ public class ServiceTests
         return rows.Select(r => r[name]?.ToString()).ToArray();
     }
 
+    // 移动端登录所得的令牌（替身按表里的写法 Tokenid 给列名）
+    static string Token(string usercode, string password)
+    {
+        var user = JsonNode.Parse(Page(false, "type", "Login", "usercode", usercode, "password", password))["Table"][0];
+        return (user["tokenid"] ?? user["Tokenid"]).ToString();
+    }
+
     [Fact]
     public void Test_and_unknown_types_answer_a_word()
     {
@@ -54,10 +61,15 @@ public class ServiceTests
     [Fact]
     public void Orders_by_time_code_and_procedure()
     {
-        Assert.Equal(new[] { "O2" }, Column(Rows("type", "OrderTime", "usercode", "alice", "time", "2026-05-15"), "scripno"));
-        Assert.Equal(new[] { "O1" }, Column(Rows("type", "OrderQuery", "usercode", "alice", "code", "T200"), "scripno"));
-        Assert.Equal(new[] { "O2" }, Column(Rows("type", "AllOrderQuery", "UserCode", "alice", "ShopID", "S01", "SKU", "C100", "QueryType", "1"), "scripno"));
-        Assert.Equal(new[] { "O2", "O1" }, Column(Rows("type", "AllOrderQuery", "UserCode", "alice", "ShopID", "S01", "SKU", "", "QueryType", "1"), "scripno"));
+        var token = Token("alice", "pw2");
+        Assert.Equal(new[] { "O2" }, Column(Rows("type", "OrderTime", "usercode", "alice", "time", "2026-05-15", "tokenid", token), "scripno"));
+        Assert.Equal(new[] { "O1" }, Column(Rows("type", "OrderQuery", "usercode", "alice", "code", "T200", "tokenid", token), "scripno"));
+        Assert.Equal(new[] { "O2" }, Column(Rows("type", "AllOrderQuery", "UserCode", "alice", "ShopID", "S01", "SKU", "C100", "QueryType", "1", "tokenid", token), "scripno"));
+        Assert.Equal(new[] { "O2", "O1" }, Column(Rows("type", "AllOrderQuery", "UserCode", "alice", "ShopID", "S01", "SKU", "", "QueryType", "1", "tokenid", token), "scripno"));
+
+        Assert.Equal("False", Page(false, "type", "OrderTime", "usercode", "alice", "time", "2026-01-01"));
+        Assert.Equal("False", Page(false, "type", "OrderQuery", "usercode", "alice", "tokenid", Token("sub2", "pw5")));
+        Assert.Equal("False", Page(false, "type", "AllOrderQuery", "UserCode", "alice", "ShopID", "S01", "SKU", "", "QueryType", "1", "tokenid", "x"));
     }
 
     [Fact]
@@ -70,23 +82,31 @@ public class ServiceTests
     [Fact]
     public void ReSetPW_changes_the_password()
     {
-        Assert.Equal("True", Page(true, "type", "ReSetPW", "usercode", "dave", "password", "new4"));
+        Assert.Equal("False", Page(true, "type", "ReSetPW", "usercode", "dave", "password", "new4"));
+        Assert.Equal("True", Page(true, "type", "ReSetPW", "usercode", "dave", "password", "new4", "tokenid", Token("dave", "pw4")));
         Assert.Equal("dave", JsonNode.Parse(Page(false, "type", "Login", "usercode", "dave", "password", "new4"))["Table"][0]["usercode"].ToString());
         Assert.Equal("False", Page(true, "type", "ReSetPW", "usercode", "nobody", "password", "x"));
+        // tokenid 为空的用户（登录时 ReSetPW 为 1）不带令牌重置
+        Assert.Equal("True", Page(true, "type", "ReSetPW", "usercode", "carol", "password", "pw3"));
     }
 
     [Fact]
     public void SubmitOrder_replaces_the_lines_of_a_colour()
     {
-        string Submit(string colorid, params string[] sizes) => Page(true, "type", "SubmitOrder", "Content", "[" + string.Join(",", sizes.Select(s =>
-            "{\"shopid\":\"S02\",\"code\":\"T200\",\"colorid\":\"" + colorid + "\",\"xsize\":\"" + s + "\",\"amount\":1,\"price\":99,\"rebate\":1,\"sale\":99,\"orgprice\":99,\"usercode\":\"sub2\"}")) + "]");
+        var token = Token("sub2", "pw5");
+        string Line(string colorid, string xsize, string usercode = "sub2") =>
+            "{\"shopid\":\"S02\",\"code\":\"T200\",\"colorid\":\"" + colorid + "\",\"xsize\":\"" + xsize + "\",\"amount\":1,\"price\":99,\"rebate\":1,\"sale\":99,\"orgprice\":99,\"usercode\":\"" + usercode + "\"}";
+        string Content(params string[] lines) => "[" + string.Join(",", lines) + "]";
+        string Submit(string colorid, params string[] sizes) => Page(true, "type", "SubmitOrder", "tokenid", token, "Content", Content(sizes.Select(s => Line(colorid, s)).ToArray()));
         var first = JsonNode.Parse(Submit("01", "M", "L"))["Table"][0];
         Assert.Equal(2, first["Recount"].GetValue<int>());
         Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d$", first["MaxDatetime"].ToString());
         Assert.Equal(3, JsonNode.Parse(Submit("02", "M"))["Table"][0]["Recount"].GetValue<int>());
         Assert.Equal(2, JsonNode.Parse(Submit("01", "S"))["Table"][0]["Recount"].GetValue<int>());
-        Assert.Equal(new[] { "02/M", "01/S" }, Rows("type", "OrderQuery", "usercode", "sub2").Select(r => r["colorid"] + "/" + r["xsize"]));
-        Assert.Equal("False", Page(true, "type", "SubmitOrder", "Content", "[{\"shopid\":\"S02\",\"code\":\"T200\",\"colorid\":\"01\",\"usercode\":\"sub2\"}]"));
-        Assert.Equal(2, Rows("type", "OrderQuery", "usercode", "sub2").Count);
+        Assert.Equal(new[] { "02/M", "01/S" }, Rows("type", "OrderQuery", "usercode", "sub2", "tokenid", token).Select(r => r["colorid"] + "/" + r["xsize"]));
+        Assert.Equal("False", Page(true, "type", "SubmitOrder", "tokenid", token, "Content", "[{\"shopid\":\"S02\",\"code\":\"T200\",\"colorid\":\"01\",\"usercode\":\"sub2\"}]"));
+        Assert.Equal("False", Page(true, "type", "SubmitOrder", "tokenid", token, "Content", Content(Line("01", "M"), Line("01", "M", "alice"))));
+        Assert.Equal("False", Page(true, "type", "SubmitOrder", "tokenid", token, "Content", "[]"));
+        Assert.Equal(2, Rows("type", "OrderQuery", "usercode", "sub2", "tokenid", token).Count);
     }
 }

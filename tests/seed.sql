@@ -4,9 +4,10 @@ insert into s_shopid (n_id, shopid, shopname, c_hez, c_shangc) select 2, 'S01', 
 insert into s_shopid (n_id, shopid, shopname, c_hez, c_shangc) select 3, 'S02', 'West Shop', 'S01', 'S00'
 insert into s_shopid (n_id, shopid, shopname, c_hez, c_shangc) select 4, 'S03', 'North Shop', 'S09', 'S00'
 insert into s_user_pos (shopid, usercode, username, password) select 'S01', 'pos1', 'Bob', 'pw1'
-insert into s_user (usercode, username, password, shopid, c_ip1, n_ShowMoney, n_jiny) select 'alice', 'Alice', 'pw2', 'S01', '10.0.0.5', 1, 0
+insert into s_user (usercode, username, password, shopid, c_ip1, n_ShowMoney, n_jiny, Tokenid) select 'alice', 'Alice', 'pw2', 'S01', '10.0.0.5', 1, 0, 'ta'
 insert into s_user (usercode, username, password, shopid, c_ip1, n_ShowMoney, n_jiny) select 'carol', 'Carol', 'pw3', 'S02', null, null, 1
 insert into s_user (usercode, username, password, shopid, n_jiny, Tokenid) select 'dave', 'Dave', 'pw4', 'S03', null, 'x'
+insert into s_user (usercode, username, password, shopid, Tokenid) select 'sub2', 'Sub', 'pw5', 'S02', 'ts'
 insert into g_spdm (code, codename, groupno, sale, price, setdate, colorid, colorname, d_shangsdate, n_status, d_upid, jm) select 'C100', 'Coat', 'G1', 299.5, 150, '2026-01-02 08:00:00', '01', 'Black', '2026-03-01 00:00:00', 1, '2026-05-01 10:00:00', 'ct'
 insert into g_spdm (code, codename, groupno, sale, price, setdate, colorid, colorname, n_status, d_upid) select 'C100', 'Coat', 'G1', 299.5, 150, '2026-01-02 08:00:00', '02', 'Red', 1, '2026-06-01 10:00:00'
 insert into g_spdm (code, codename, groupno, sale, price, setdate, colorid, colorname, n_status, d_upid) select 'T200', 'Shirt', 'G2', 99, 40, '2026-01-03 08:00:00', '01', 'Black', 1, '2026-04-01 10:00:00'

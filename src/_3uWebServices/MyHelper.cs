@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Text;
+using Newtonsoft.Json;
 
 namespace _3uWebServices
 {
@@ -34,11 +35,11 @@ namespace _3uWebServices
             //开始循环每行数据的值
             for (int i = dt.Rows.Count, j = 0; j < i; j++)
             {
+                if (dt.Rows[j].RowState == DataRowState.Deleted) continue;
                 xml.Append("<ROW ");
                 for (int k = 0; k < ColCount; k++)
                 {
                     string sValue = "";
-                    if (dt.Rows[j].RowState == DataRowState.Deleted) break;
                     switch (dt.Columns[k].DataType.Name.ToLower())
                     {
                         case "byte[]":
@@ -47,8 +48,7 @@ namespace _3uWebServices
                             break;
                         case "datetime":
                             if (Convert.IsDBNull(dt.Rows[j][k])) break;
-                            var convert1=new System.ComponentModel.DateTimeConverter();
-                            var temp =(DateTime)convert1.ConvertFromString(dt.Rows[j][k].ToString());
+                            var temp =(DateTime)dt.Rows[j][k];
                             sValue = temp.ToString("yyyyMMddTHH:mm:ssfff");
                             break;
                         default:
@@ -138,7 +138,14 @@ namespace _3uWebServices
                     }
                     break;
 
+                case "byte[]":
+                    result.AppendFormat(
+                        "<FIELD attrname=\"{0}\" fieldtype=\"{1}\" SUBTYPE=\"Binary\"", dc.ColumnName, "bin.hex");
+                    break;
+
                 default:
+                    result.AppendFormat(
+                        "<FIELD attrname=\"{0}\" fieldtype=\"{1}\" WIDTH=\"{2}\"", dc.ColumnName, "string", 100);
                     break;
             }
             result.Append("/>");
@@ -218,7 +225,7 @@ namespace _3uWebServices
                         jsonString += "{";
                         for (int k = 0; k < ds.Tables[i].Columns.Count; k++)//循环Tables列
                         {
-                            jsonString += ds.Tables[i].Columns[k].ColumnName + ":'" + ds.Tables[i].Rows[j][k].ToString() + "'";//构造Json字符串
+                            jsonString += ds.Tables[i].Columns[k].ColumnName + ":" + JsonConvert.ToString(ds.Tables[i].Rows[j][k].ToString(), '\'');//构造Json字符串
                             if (k != ds.Tables[i].Columns.Count - 1)
                             {
                                 jsonString += ",";

@@ -18,10 +18,12 @@ namespace _3uWebServices
                 XmlHelper.Readelement(xml, "/Root/Config", "user"), XmlHelper.Readelement(xml, "/Root/Config", "password"));
         }
 
-        public static DataSet GetDataSet(string sql)
+        public static DataSet GetDataSet(string sql, params SqlParameter[] pars)
         {
             var ds = new DataSet();
-            GetDataTable(sql).Fill(ds);
+            var da = GetDataTable(sql);
+            da.SelectCommand.Parameters.AddRange(pars);
+            da.Fill(ds);
             return ds;
         }
 
@@ -30,12 +32,14 @@ namespace _3uWebServices
             return new SqlDataAdapter(sql, ConnectionString());
         }
 
-        public static int RunSQL(string sql)
+        public static int RunSQL(string sql, params SqlParameter[] pars)
         {
             using (var conn = new SqlConnection(ConnectionString()))
             {
                 conn.Open();
-                return new SqlCommand(sql, conn).ExecuteNonQuery();
+                var cmd = new SqlCommand(sql, conn);
+                cmd.Parameters.AddRange(pars);
+                return cmd.ExecuteNonQuery();
             }
         }
     }

@@ -59,7 +59,7 @@ namespace _3uWebServices
             {
                 return false;
             }
-            if (tokenid.Equals("YOUR_MASTER_TOKEN"))
+            if (tokenid != "" && tokenid.Equals(XmlHelper.Readelement(SQLHelper.xml, "/Root/Config", "mastertoken")))
             {
                 return true;
             }
@@ -156,11 +156,15 @@ namespace _3uWebServices
             if (!Checkuser(Tokenid)) return false;
             try
             {
-                System.IO.File.Delete(Server.MapPath(@"") + "\\DataXML\\" + ptrsFile);
+                //只删 DataXML 下的文件
+                var folder = Path.GetFullPath(Server.MapPath(@"") + "\\DataXML\\");
+                var file = Path.GetFullPath(folder + ptrsFile);
+                if (!file.StartsWith(folder, StringComparison.Ordinal)) return false;
+                System.IO.File.Delete(file);
             }
             catch
             {
-
+                return false;
             }
             return true;
         }
@@ -251,8 +255,8 @@ namespace _3uWebServices
         {
             if (!Checkuser(oldtokenid)) return false;
             string mysql =
-                string.Format("update s_user_pos set Tokenid='{0}',Tokentime=getdate() where Tokenid='{1}'", SqlText(newtokenid),
-                    SqlText(oldtokenid));
+                string.Format("update {2} set Tokenid='{0}',Tokentime=getdate() where Tokenid='{1}'", SqlText(newtokenid),
+                    SqlText(oldtokenid), SQLHelper.serviceProject.Equals("") || SQLHelper.serviceProject.Equals("pos") ? "s_user_pos" : "s_user");
             if (SQLHelper.RunSQL(mysql) > 0)
             {
                 return true;
@@ -373,7 +377,7 @@ namespace _3uWebServices
             for (var k = 0; k < names.Length; k++)
             {
                 XmlHelper.Delete(ip2, "/Root/Config/" + names[k], "");
-                XmlHelper.Insert(ip2, "/Root/Config", names[k], "", values[k]);
+                if (!XmlHelper.Insert(ip2, "/Root/Config", names[k], "", values[k])) return "false";
             }
             return "";
         }
@@ -402,9 +406,9 @@ namespace _3uWebServices
             JsonProduct = JsonProduct.Replace("&quot;", "\"");
             JArray obj = JsonHelper.GetDataTable(JsonProduct);
             //订单数据    
-            string ExecSqlStr = " delete from g_meeting where shopid='" + OrderText(obj[0]["shopid"]) + "' and code='" + OrderText(obj[0]["code"]) + "' and usercode='" + OrderText(obj[0]["usercode"]) + "'";
             try
             {
+                string ExecSqlStr = " delete from g_meeting where shopid='" + OrderText(obj[0]["shopid"]) + "' and code='" + OrderText(obj[0]["code"]) + "' and usercode='" + OrderText(obj[0]["usercode"]) + "'";
                 for (int k = 0; k < obj.Count; k++)
                 {
                     ExecSqlStr = ExecSqlStr +
@@ -415,7 +419,7 @@ namespace _3uWebServices
                         OrderNumber(obj[k]["rebate"]) + "," + OrderNumber(obj[k]["sale"]) + "," +
                         OrderNumber(obj[k]["orgprice"]) + ",'" + OrderText(obj[k]["usercode"]) + "', getdate() ";
                 }
-                ExecSqlStr = "  begin transaction  " + ExecSqlStr + " if @@error=0 "
+                ExecSqlStr = "  set xact_abort on  begin transaction  " + ExecSqlStr + " if @@error=0 "
           + "  begin "
           + "  commit "
           + "  end "

@@ -47,7 +47,7 @@ namespace _3uWebServices
             {
                 var doc = new XmlDocument();
                 doc.Load(path);
-                strValue = doc.GetElementsByTagName(element)[0].InnerText;
+                strValue = doc.SelectSingleNode(node + "/" + element).InnerText;
             }
             catch
             {
@@ -56,7 +56,7 @@ namespace _3uWebServices
             return strValue;
         }
 
-        public static void Insert(string path, string node, string element, string attribute, string value)
+        public static bool Insert(string path, string node, string element, string attribute, string value)
         {
             try
             {
@@ -85,14 +85,15 @@ namespace _3uWebServices
                     xn.AppendChild(xe);
                 }
                 doc.Save(path);
+                return true;
             }
             catch
             {
-
+                return false;
             }
         }
 
-        public static void Update(string path, string node, string attribute, string value)
+        public static bool Update(string path, string node, string attribute, string value)
         {
             try
             {
@@ -109,14 +110,15 @@ namespace _3uWebServices
                     xe.SetAttribute(attribute, value);
                 }
                 doc.Save(path);
+                return true;
             }
             catch
             {
-
+                return false;
             }
         }
 
-        public static void Delete(string path, string node, string attribute)
+        public static bool Delete(string path, string node, string attribute)
         {
             try
             {
@@ -133,10 +135,11 @@ namespace _3uWebServices
                     xe.RemoveAttribute(attribute);
                 }
                 doc.Save(path);
+                return true;
             }
             catch
             {
-
+                return false;
             }
         }
 

@@ -148,6 +148,14 @@ namespace _bridaRa
             }
             return "NULL";
         }
+
+        //请求的 tokenid 须为该用户登录所得的令牌
+        private bool Checkuser(string usercode)
+        {
+            DataSet ds = SQLHelper.GetDataSet("select count(*) from s_user where usercode=@usercode and tokenid=@tokenid and tokenid<>''",
+                new SqlParameter("@usercode", usercode ?? ""), new SqlParameter("@tokenid", Request["tokenid"] ?? ""));
+            return ds.Tables[0].Rows[0][0].ToString() == "1";
+        }
     #endregion
 
 
@@ -193,7 +201,6 @@ namespace _bridaRa
             {
                 sql = sql + string.Format(" and flag={0} ", SqlNumber(bflag));
             }
-            sql = string.Format(sql,  SqlNumber(bflag), SqlEscape(scripno));
             return JsonQuery(sql);
         }
 
@@ -218,8 +225,9 @@ namespace _bridaRa
         public string ReSetPW(string usercode,string password)
         {
             SQLHelper.xml = Server.MapPath("AppConfig.xml");
-            string sql = string.Format( "update s_user set tokenid=newid(),password='{0}' where usercode='{1}'",SqlEscape(password), SqlEscape(usercode));
-            if (SQLHelper.RunSQL(sql) > 0)//更新成功后返回True
+            //须带上该用户的 tokenid；tokenid 为空（登录时 ReSetPW 为 1）的用户不带
+            string sql = string.Format( "update s_user set tokenid=newid(),password='{0}' where usercode='{1}' and isnull(tokenid,'')=@tokenid",SqlEscape(password), SqlEscape(usercode));
+            if (SQLHelper.RunSQL(sql, new SqlParameter("@tokenid", Request["tokenid"] ?? "")) > 0)//更新成功后返回True
             {
                 return "True";
             }
@@ -260,6 +268,7 @@ namespace _bridaRa
         public string OrderTime(string usercode ,string time)
         {
             SQLHelper.xml = Server.MapPath("AppConfig.xml");
+            if (!Checkuser(usercode)) return "False";
             string sql = "select scripno, shopid, iotime, code, colorid, xsize, amount, price, rebate, sale, orgprice, c_zuangtm, usercode, n_sample, convert(varchar(20),d_upid ,120 ) as d_upid from g_meeting where  usercode='{0}'  and  d_upid >'{1}'";
             sql = string.Format(sql, SqlEscape(usercode), SqlEscape(time));
             sql = sql + " order by d_upid";
@@ -271,6 +280,7 @@ namespace _bridaRa
         public string AllOrderQuery(string UserCode, string ShopID, string SKU, string QueryType)
         {
             SQLHelper.xml = Server.MapPath("AppConfig.xml");
+            if (!Checkuser(UserCode)) return "False";
             string sql = " exec AllOrderQuery '{0}','{1}','{2}','{3}' ";
                
 
@@ -283,6 +293,7 @@ namespace _bridaRa
         public string OrderQuery(string usercode, string code)
         {
             SQLHelper.xml = Server.MapPath("AppConfig.xml");
+            if (!Checkuser(usercode)) return "False";
             string sql = "select scripno, shopid, iotime, code, colorid, xsize, amount, price, rebate, sale, orgprice, c_zuangtm, usercode, n_sample, convert(varchar(20),d_upid ,120 ) as d_upid from g_meeting where  usercode='{0}'";
                        
            
@@ -372,13 +383,15 @@ namespace _bridaRa
 
             //删除原订单明细
             string sql = "";
-            sql = " delete from g_meeting where shopid='" + SqlEscape(objs[0]["shopid"].ToString().Replace("\"", "").Trim()) + "' and code='" + SqlEscape(objs[0]["code"].ToString().Replace("\"", "").Trim()) + "' and usercode='" + SqlEscape(objs[0]["usercode"].ToString().Replace("\"", "").Trim()) + "'  and colorid='" + SqlEscape(objs[0]["colorid"].ToString().Replace("\"", "").Trim()) + "'";
-      
-	             
             try
             {
+                sql = " delete from g_meeting where shopid='" + SqlEscape(objs[0]["shopid"].ToString().Replace("\"", "").Trim()) + "' and code='" + SqlEscape(objs[0]["code"].ToString().Replace("\"", "").Trim()) + "' and usercode='" + SqlEscape(objs[0]["usercode"].ToString().Replace("\"", "").Trim()) + "'  and colorid='" + SqlEscape(objs[0]["colorid"].ToString().Replace("\"", "").Trim()) + "'";
+      
+	             
                 for (int i = 0; i < objs.Count; i++)
                 {
+                    //每行的用户须为令牌的用户
+                    if (!Checkuser(objs[i]["usercode"].ToString().Replace("\"", "").Trim())) return "False";
                     //插入所有明细
 
                     sql = sql + "insert into g_meeting  (scripno,shopid,code,colorid,xsize,amount,price,rebate,sale,orgprice,usercode,d_upid) select ' ','" + SqlEscape(objs[i]["shopid"].ToString().Replace("\"", "").Trim()) + "','" + SqlEscape(objs[i]["code"].ToString().Replace("\"", "").Trim()) + "','" + SqlEscape(objs[i]["colorid"].ToString().Replace("\"", "").Trim()) + "','" + SqlEscape(objs[i]["xsize"].ToString().Replace("\"", "").Trim()) + "'," + SqlNumber(objs[i]["amount"].ToString().Replace("\"", "").Trim()) + "," + SqlNumber(objs[i]["price"].ToString().Replace("\"", "").Trim()) + "," + SqlNumber(objs[i]["rebate"].ToString().Replace("\"", "").Trim()) + "," + SqlNumber(objs[i]["sale"].ToString().Replace("\"", "").Trim()) + "," + SqlNumber(objs[i]["orgprice"].ToString().Replace("\"", "").Trim()) + ",'" + SqlEscape(objs[i]["usercode"].ToString().Replace("\"", "").Trim()) + "', getdate() ";
@@ -386,7 +399,7 @@ namespace _bridaRa
                    
                 }
 
-                sql = "  begin transaction  "+ sql + " if @@error=0   begin   commit   end   else   begin     rollback    end ";
+                sql = "  set xact_abort on  begin transaction  "+ sql + " if @@error=0   begin   commit   end   else   begin     rollback    end ";
 
 
                 //查询记录数和最大时间

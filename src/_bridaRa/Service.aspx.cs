@@ -388,10 +388,10 @@ namespace _bridaRa
                 sql = " delete from g_meeting where shopid='" + SqlEscape(objs[0]["shopid"].ToString().Replace("\"", "").Trim()) + "' and code='" + SqlEscape(objs[0]["code"].ToString().Replace("\"", "").Trim()) + "' and usercode='" + SqlEscape(objs[0]["usercode"].ToString().Replace("\"", "").Trim()) + "'  and colorid='" + SqlEscape(objs[0]["colorid"].ToString().Replace("\"", "").Trim()) + "'";
       
 	             
+                //每行的用户须为令牌的用户（同一用户只查一次）
+                if (objs.Select(o => o["usercode"].ToString().Replace("\"", "").Trim()).Distinct().Any(u => !Checkuser(u))) return "False";
                 for (int i = 0; i < objs.Count; i++)
                 {
-                    //每行的用户须为令牌的用户
-                    if (!Checkuser(objs[i]["usercode"].ToString().Replace("\"", "").Trim())) return "False";
                     //插入所有明细
 
                     sql = sql + "insert into g_meeting  (scripno,shopid,code,colorid,xsize,amount,price,rebate,sale,orgprice,usercode,d_upid) select ' ','" + SqlEscape(objs[i]["shopid"].ToString().Replace("\"", "").Trim()) + "','" + SqlEscape(objs[i]["code"].ToString().Replace("\"", "").Trim()) + "','" + SqlEscape(objs[i]["colorid"].ToString().Replace("\"", "").Trim()) + "','" + SqlEscape(objs[i]["xsize"].ToString().Replace("\"", "").Trim()) + "'," + SqlNumber(objs[i]["amount"].ToString().Replace("\"", "").Trim()) + "," + SqlNumber(objs[i]["price"].ToString().Replace("\"", "").Trim()) + "," + SqlNumber(objs[i]["rebate"].ToString().Replace("\"", "").Trim()) + "," + SqlNumber(objs[i]["sale"].ToString().Replace("\"", "").Trim()) + "," + SqlNumber(objs[i]["orgprice"].ToString().Replace("\"", "").Trim()) + ",'" + SqlEscape(objs[i]["usercode"].ToString().Replace("\"", "").Trim()) + "', getdate() ";

@@ -19,7 +19,7 @@ namespace _3uWebServices
             return JsonConvert.SerializeObject(ds);
         }
 
-        public static JArray GetDataTable(string json)
+        public static JArray ToJArray(string json)
         {
             return JArray.Parse(json);
         }

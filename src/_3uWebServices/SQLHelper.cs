@@ -21,13 +21,13 @@ namespace _3uWebServices
         public static DataSet GetDataSet(string sql, params SqlParameter[] pars)
         {
             var ds = new DataSet();
-            var da = GetDataTable(sql);
+            var da = GetDataAdapter(sql);
             da.SelectCommand.Parameters.AddRange(pars);
             da.Fill(ds);
             return ds;
         }
 
-        public static SqlDataAdapter GetDataTable(string sql)
+        public static SqlDataAdapter GetDataAdapter(string sql)
         {
             return new SqlDataAdapter(sql, ConnectionString());
         }

@@ -99,7 +99,7 @@ namespace _3uWebServices
             var dt = new DataTable();
             try
             {
-                var da = SQLHelper.GetDataTable(sql);
+                var da = SQLHelper.GetDataAdapter(sql);
                 da.Fill(dt);
             }
             catch (Exception ee)
@@ -116,7 +116,7 @@ namespace _3uWebServices
             var ds = new DataSet();
             try
             {
-                var da = SQLHelper.GetDataTable(sql);
+                var da = SQLHelper.GetDataAdapter(sql);
                 da.MissingSchemaAction = MissingSchemaAction.AddWithKey;
                 da.Fill(ds, tablename);
             }
@@ -404,7 +404,7 @@ namespace _3uWebServices
         {
             if (!Checkuser(Tokenid)) return "false";
             JsonProduct = JsonProduct.Replace("&quot;", "\"");
-            JArray obj = JsonHelper.GetDataTable(JsonProduct);
+            JArray obj = JsonHelper.ToJArray(JsonProduct);
             //订单数据    
             try
             {

@@ -111,7 +111,7 @@ namespace _bridaRa
             DataTable dt = new DataTable();
             try
             {
-                SqlDataAdapter da = SQLHelper.GetDataTable(sql);
+                SqlDataAdapter da = SQLHelper.GetDataAdapter(sql);
                 da.Fill(dt);
             }
             catch (Exception ex)
@@ -379,7 +379,7 @@ namespace _bridaRa
             string comguid = NewGuid.ToString();
             JsonProduct = JsonProduct.Replace("&quot;", "\"");
             //--Json内容
-            JArray objs = JsonHelper.GetDataTable(JsonProduct);
+            JArray objs = JsonHelper.ToJArray(JsonProduct);
 
             //删除原订单明细
             string sql = "";

@@ -25,10 +25,10 @@ namespace _3uWebServices
         [DllImport("ZipDLL.dll")]
         public static extern void GetSqlData(string ASource, StringBuilder ADest, int ADestSize);
 
-        public static string zipstring(string ds, int i)
+        public static string zipstring(string source, int size)
         {
-            var sb = new StringBuilder(i); //分配空间,具体多大视情况而定
-            GetSqlData(ds, sb, i);
+            var sb = new StringBuilder(size); //分配空间,具体多大视情况而定
+            GetSqlData(source, sb, size);
             return sb.ToString();
         }
 
@@ -74,8 +74,8 @@ namespace _3uWebServices
                 mysql = "s_user";
             }
             mysql = string.Format(@"select count(*) from {0} where Tokenid='{1}'", mysql, SqlText(tokenid));
-            var imyset = SQLHelper.GetDataSet(mysql);
-            return imyset.Tables[0].Rows[0][0].ToString() == "1";
+            var ds = SQLHelper.GetDataSet(mysql);
+            return ds.Tables[0].Rows[0][0].ToString() == "1";
         }
 
         private string readfile(string sFile)
@@ -290,8 +290,8 @@ namespace _3uWebServices
                     SqlText(usercode), SqlText(password));
             }
 
-            var imyset = SQLHelper.GetDataSet(sqlOne);
-            if (imyset.Tables[0].Rows[0][0].ToString() == "1")
+            var ds = SQLHelper.GetDataSet(sqlOne);
+            if (ds.Tables[0].Rows[0][0].ToString() == "1")
             {
                 if (SQLHelper.serviceProject.Equals("") || SQLHelper.serviceProject.Equals("pos".ToLower()))
                 {
@@ -363,21 +363,21 @@ namespace _3uWebServices
         [WebMethod(Description = "数据库配置")]
         public string DbConfig(string ip, string user, string password, string dbname)
         {
-            string ip2 = Server.MapPath("AppConfig.xml");
-            if (!File.Exists(ip2))
+            string xmlPath = Server.MapPath("AppConfig.xml");
+            if (!File.Exists(xmlPath))
             {
-                XmlHelper.getXml(ip2);
+                XmlHelper.getXml(xmlPath);
             }
-            if (XmlHelper.Read(ip2, "/Root/Config", "") == "")
+            if (XmlHelper.Read(xmlPath, "/Root/Config", "") == "")
             {
-                XmlHelper.Insert(ip2, "/Root", "Config", "", "");
+                XmlHelper.Insert(xmlPath, "/Root", "Config", "", "");
             }
             var names = new[] { "ip", "user", "password", "dbname" };
             var values = new[] { ip, user, password, dbname };
             for (var k = 0; k < names.Length; k++)
             {
-                XmlHelper.Delete(ip2, "/Root/Config/" + names[k], "");
-                if (!XmlHelper.Insert(ip2, "/Root/Config", names[k], "", values[k])) return "false";
+                XmlHelper.Delete(xmlPath, "/Root/Config/" + names[k], "");
+                if (!XmlHelper.Insert(xmlPath, "/Root/Config", names[k], "", values[k])) return "false";
             }
             return "";
         }

@@ -150,7 +150,7 @@ namespace _3uWebServices
         /// <returns></returns>
         public static bool getXml(string path)
         {
-            bool reTure = true;
+            bool result = true;
             try
             {
                 var doc = new XmlDocument();
@@ -162,9 +162,9 @@ namespace _3uWebServices
             }
             catch
             {
-                reTure = false;
+                result = false;
             }
-            return reTure;
+            return result;
         }
     }
 

@@ -48,8 +48,7 @@ namespace _3uWebServices
                             break;
                         case "datetime":
                             if (Convert.IsDBNull(dt.Rows[j][k])) break;
-                            var temp =(DateTime)dt.Rows[j][k];
-                            sValue = temp.ToString("yyyyMMddTHH:mm:ssfff");
+                            sValue = ((DateTime)dt.Rows[j][k]).ToString("yyyyMMddTHH:mm:ssfff");
                             break;
                         default:
                             if (!Convert.IsDBNull(dt.Rows[j][k]))
@@ -62,7 +61,7 @@ namespace _3uWebServices
                             }
                             break;
                     }
-                    if ((sValue).Length > 0) xml.AppendFormat("{0}=\"{1}\" ", dt.Columns[k].ColumnName, sValue);
+                    if (sValue.Length > 0) xml.AppendFormat("{0}=\"{1}\" ", dt.Columns[k].ColumnName, sValue);
                 }
                 xml.Append("/>");
             }

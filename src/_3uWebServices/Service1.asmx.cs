@@ -65,7 +65,7 @@ namespace _3uWebServices
             }
             SQLHelper.serviceProject = XmlHelper.Readelement(SQLHelper.xml, "/Root/Config", "service").ToLower();
             string mysql;
-            if (SQLHelper.serviceProject.Equals("") || SQLHelper.serviceProject.Equals("pos".ToLower()))
+            if (SQLHelper.serviceProject.Equals("") || SQLHelper.serviceProject.Equals("pos"))
             {
                 mysql = "s_user_pos";
             }
@@ -215,8 +215,7 @@ namespace _3uWebServices
         {
             if (!Checkuser(Tokenid)) return null;
             var aset = CSharpQuery(sql);
-            string ss = CompressionHelper.Compress(aset.GetXml().ToString());
-            return ss;
+            return CompressionHelper.Compress(aset.GetXml());
         }
 
         [WebMethod(Description = "CSharp XmlSchema查询")]
@@ -224,8 +223,7 @@ namespace _3uWebServices
         {
             if (!Checkuser(Tokenid)) return null;
             var aset = CSharpQuery(sql);
-            string ss = aset.GetXmlSchema().ToString();
-            return ss;
+            return aset.GetXmlSchema();
         }
 
         [WebMethod(Description = "返回JSON 查询")]
@@ -277,7 +275,7 @@ namespace _3uWebServices
             SQLHelper.serviceProject = XmlHelper.Readelement(SQLHelper.xml, "/Root/Config", "service").ToLower();
             string sqlOne;
             string tableName;
-            if (SQLHelper.serviceProject.Equals("") || SQLHelper.serviceProject.Equals("pos".ToLower()))
+            if (SQLHelper.serviceProject.Equals("") || SQLHelper.serviceProject.Equals("pos"))
             {
                 tableName = "s_user_pos";
                 sqlOne = string.Format(@"select count(*) from {0} where shopid='{1}' and usercode='{2}' and password='{3}'",
@@ -293,7 +291,7 @@ namespace _3uWebServices
             var ds = SQLHelper.GetDataSet(sqlOne);
             if (ds.Tables[0].Rows[0][0].ToString() == "1")
             {
-                if (SQLHelper.serviceProject.Equals("") || SQLHelper.serviceProject.Equals("pos".ToLower()))
+                if (SQLHelper.serviceProject.Equals("") || SQLHelper.serviceProject.Equals("pos"))
                 {
                     sqlOne =
                         string.Format(
@@ -309,7 +307,7 @@ namespace _3uWebServices
 
                 if (SQLHelper.RunSQL(sqlOne) > 0)
                 {
-                    if (SQLHelper.serviceProject.Equals("") || SQLHelper.serviceProject.Equals("pos".ToLower()))
+                    if (SQLHelper.serviceProject.Equals("") || SQLHelper.serviceProject.Equals("pos"))
                     {
                         sqlOne =
                             string.Format(@"exec P_checklogin_pos '{0}','{1}','{2}'", SqlText(usercode),

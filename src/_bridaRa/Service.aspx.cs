@@ -375,8 +375,6 @@ namespace _bridaRa
         public string SubmitOrder(string JsonProduct)
         {
             SQLHelper.xml = Server.MapPath("AppConfig.xml");
-            Guid NewGuid = Guid.NewGuid();
-            string comguid = NewGuid.ToString();
             JsonProduct = JsonProduct.Replace("&quot;", "\"");
             //--Json内容
             JArray objs = JsonHelper.ToJArray(JsonProduct);
